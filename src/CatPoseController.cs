@@ -41,7 +41,9 @@ namespace MyRepoMod
 
         // Live public combat stats
         public float currentHp = 200f;
-        public CatBreed Breed { get; private set; }
+        // Serialized, so a cat spawned from a breed's prefab keeps that breed until Awake detects
+        // it; an unset breed reads as Orange and DetectVariantFromObject would match Orange first.
+        [field: SerializeField] public CatBreed Breed { get; private set; }
         public float MaxHp { get; private set; } = 200f;
         public float FleeHpThreshold { get; private set; } = 45f;
         public float SitHpRegenPerSec { get; private set; } = 3f;
