@@ -124,7 +124,7 @@ public static class Scenes
         enemy.AddComponent<Rigidbody>().constraints = RigidbodyConstraints.FreezeRotation;
         enemy.AddComponent<Enemy>();
         level.Enemy = enemy.AddComponent<EnemyHealth>();
-        level.Enemy.health = 60;
+        level.Enemy.health = 40;
         enemy.AddComponent<UnityEngine.AI.NavMeshAgent>().speed = 1.2f;
         enemy.AddComponent<EnemyNavMeshAgent>();
         GameObject claw = Box("Claw", new Vector3(0f, 1f, 10.5f), new Vector3(0.3f, 0.3f, 0.3f), enemy.transform);
@@ -142,6 +142,7 @@ public static class Scenes
         cabinetBody.isKinematic = true;
         GameObject drawer = Box("Drawer", new Vector3(3f, 0.5f, 3f), new Vector3(0.8f, 0.3f, 0.5f));
         level.Drawer = drawer.AddComponent<Rigidbody>();
+        level.Drawer.drag = 5f;
         ConfigurableJoint joint = drawer.AddComponent<ConfigurableJoint>();
         joint.axis = Vector3.forward;
         joint.connectedBody = cabinetBody;
