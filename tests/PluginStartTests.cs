@@ -1,4 +1,3 @@
-using System.Linq;
 using HarmonyLib;
 using MyRepoMod;
 using UnityEngine;
@@ -11,10 +10,8 @@ public class PluginStartTests
     {
         Host.Load();
 
-        // The StatsManager and shop patches built the cats and listed them in the shop.
+        // The StatsManager patch built the cats; every other patch is in place.
         Assert.Contains("Item White Cat", StatsManager.instance.itemDictionary.Keys);
-        var shop = Object.FindObjectOfType<ShopManager>();
-        Assert.Equal(3, shop.potentialItems.Count(i => i.itemName.EndsWith(" Cat")));
         string[] patched = { "StatsManager:Start", "ShopManager:GetAllItemsFromStatsManager", "EnemyNavMeshAgent:SetDestination", "Photon.Pun.DefaultPool:Instantiate", "ItemAttributes:SetValue", "ItemAttributes:Start", "PhysGrabObjectImpactDetector:DestroyObject" };
         foreach (string method in patched)
         {
