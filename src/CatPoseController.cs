@@ -2819,6 +2819,8 @@ namespace MyRepoMod
             if (!HasSimulationAuthority())
             {
                 if (!isHeld && !_rb.isKinematic) _rb.isKinematic = true;
+                // A shoo from the room still runs out here, so the music flag is followed again.
+                _shooFleeTimer -= Time.fixedDeltaTime;
                 return;
             }
 
