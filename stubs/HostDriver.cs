@@ -18,8 +18,6 @@ public static class HostDriver
 
     public static void LoadScene(string name) => UnityEngine.SceneManagement.SceneManager.LoadScene(name);
 
-    public static void Reset() => EngineLoop.Reset();
-
     // Audio: a microphone device whose signal is a function of Time.unscaledTime; a phrase the
     // player says; the speech system stopping (with an error reported unless NoError).
     public static void PlugMicrophone(string name, Func<float, float> signalAtTime) => Microphone.Plug(name, signalAtTime);

@@ -49,14 +49,11 @@ namespace UnityEngine
         private static readonly string[] Names = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI", null, null, "Player", "PhysGrabObject" };
 
         public static int NameToLayer(string layerName) => Array.IndexOf(Names, layerName);
-
-        public static int GetMask(params string[] layerNames) => layerNames.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | (1 << l));
     }
 
     public static class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.WriteLine("Error: " + message);
         public static void LogException(Exception exception) => Console.WriteLine("Exception: " + exception);
     }
@@ -123,14 +120,6 @@ namespace UnityEngine
 
             foreach (Object o in PendingDestroys.ToArray()) Object.DestroyImmediate(o);
             PendingDestroys.Clear();
-        }
-
-        internal static void Reset()
-        {
-            foreach (GameObject go in GameObject.All.Concat(GameObject.Assets).Where(go => go.transform.parent == null).ToArray()) Object.DestroyImmediate(go);
-            PendingDestroys.Clear();
-            Coroutines.Clear();
-            SceneManager.active = new Scene("Main");
         }
     }
 }

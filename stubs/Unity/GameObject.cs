@@ -176,6 +176,5 @@ namespace UnityEngine
 
         public Component GetComponentInParent(Type type, bool includeInactive = false) => Of(SelfAndAncestors(includeInactive), type).FirstOrDefault();
         public T GetComponentInParent<T>(bool includeInactive = false) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => Of(SelfAndAncestors(includeInactive), typeof(T)).Cast<T>().ToArray();
     }
 }
