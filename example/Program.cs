@@ -44,7 +44,7 @@ internal static class Program
                 case "say": HostDriver.Say(words.Length > 1 ? words[1] : string.Empty); Step(Frame); break;
                 case "shout": _shoutUntil = Time.unscaledTime + 0.3f; Step(0.5f); break;
                 case "look": Look(words.Length > 1 ? words[1] : string.Empty); break;
-                case "wait": Step(words.Length > 1 ? float.Parse(words[1], CultureInfo.InvariantCulture) : 1f); break;
+                case "wait": Step(words.Length > 1 && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float s) ? s : 1f); break;
                 case "": break;
                 default: Console.WriteLine("commands: E, X, N, look orange|black|white, say WORD, shout, wait SECONDS"); break;
             }
