@@ -10,6 +10,7 @@ using UnityEngine;
 internal static class Program
 {
     private const float Frame = 1f / 60f;
+    private const string Help = "commands: E, X, N, look orange|black|white, say WORD, shout, wait SECONDS";
     private static Scenes.Level _level;
     private static float _shoutUntil = -1f;
     private static float _nextReport;
@@ -31,7 +32,7 @@ internal static class Program
         HostDriver.LoadScene("Level");
         _level = Scenes.BuildLevel();
         HostDriver.PlugMicrophone("Microphone", t => t < _shoutUntil ? 0.3f * Mathf.Sin(t * 1400f) : 0f);
-        Console.WriteLine("commands: E, X, N, look orange|black|white, say WORD, shout, wait SECONDS");
+        Console.WriteLine(Help);
         string line;
         while ((line = Console.ReadLine()) != null)
         {
@@ -46,7 +47,7 @@ internal static class Program
                 case "look": Look(words.Length > 1 ? words[1] : string.Empty); break;
                 case "wait": Step(words.Length > 1 && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float s) ? s : 1f); break;
                 case "": break;
-                default: Console.WriteLine("commands: E, X, N, look orange|black|white, say WORD, shout, wait SECONDS"); break;
+                default: Console.WriteLine(Help); break;
             }
         }
     }
