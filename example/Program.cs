@@ -17,6 +17,8 @@ internal static class Program
 
     private static void Main()
     {
+        // A fixed seed, so that a session typed again plays the same way.
+        UnityEngine.Random.InitState(1);
         Scenes.LoadPlugin();
 
         Console.WriteLine("== Shop ==");
