@@ -32,18 +32,11 @@ namespace UnityEngine
             return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
         }
 
-        // As in Unity, a read or write running past the end wraps around to the start of the clip.
+        // As in Unity, a read running past the end wraps around to the start of the clip.
         public bool GetData(float[] data, int offsetSamples)
         {
             int start = offsetSamples * channels;
             for (int i = 0; i < data.Length; i++) data[i] = this.data[(start + i) % this.data.Length];
-            return true;
-        }
-
-        public bool SetData(float[] data, int offsetSamples)
-        {
-            int start = offsetSamples * channels;
-            for (int i = 0; i < data.Length; i++) this.data[(start + i) % this.data.Length] = data[i];
             return true;
         }
     }
