@@ -274,7 +274,7 @@ namespace MyRepoMod
             // Чужие предметы магазина заменяются котами на своих местах.
             List<ItemAttributes> otherTypedItems = existingAttrs
                 .Where(ia => ia.item != null && !IsCatItem(ia))
-                .OrderBy(ia => ia.item.itemType == SemiFunc.itemType.value_variation ? 1 : 0)
+                .OrderBy(ia => ia.item.itemType != SemiFunc.itemType.value_variation ? 1 : 0)
                 .ToList();
 
             Camera mainCam = Camera.main;

@@ -107,9 +107,9 @@ public class CatItemTests
 
         HostDriver.Run(0.6f);
         Assert.All(shelf, s => Assert.True(s == null));
-        // The gun goes first, the first-aid kit (value_variation) last; the third cat stands in a row
+        // The first-aid kit (value_variation) goes first, the gun last; the third cat stands in a row
         // 2 m before the camera.
-        Vector3[] spots = { new Vector3(0.5f, 0f, 1f), new Vector3(-0.5f, 0f, 1f), new Vector3(0.75f, 0f, -1f) };
+        Vector3[] spots = { new Vector3(-0.5f, 0f, 1f), new Vector3(0.5f, 0f, 1f), new Vector3(0.75f, 0f, -1f) };
         for (int i = 0; i < 3; i++)
         {
             CatPoseController cat = Host.Cat((CatBreed)i);
