@@ -190,6 +190,14 @@ namespace UnityEngine
                 foreach (object item in list) copy.Add(Remap(item, map));
                 return copy;
             }
+            // A clone owns its state: its own dictionaries (blend-shape weights) and animation states.
+            if (value is IDictionary dict && value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(Dictionary<,>))
+            {
+                var copy = (IDictionary)Activator.CreateInstance(value.GetType());
+                foreach (DictionaryEntry entry in dict) copy.Add(Remap(entry.Key, map), Remap(entry.Value, map));
+                return copy;
+            }
+            if (value is AnimationState state) return new AnimationState { name = state.name, time = state.time, speed = state.speed };
             return value;
         }
 
