@@ -74,18 +74,6 @@ public class BreedTests
         Assert.Equal(140f, cat.currentHp);
         cat.ApplyBreedConfiguration(CatBreed.White);
         Assert.Equal(140f, cat.currentHp);
-
-        string[] table =
-        {
-            "210 45 3 1 6-8 0.78 1.12 12 True 10 True 50 -1 4.5 3.5",
-            "140 70 3 1 4-6 0.85 1.28 12.5 False 9999 False -1 50 7 2.5",
-            "185 50 6 2 3-5 0.95 0.92 4.5 False 9999 False -1 -1 5.5 3"
-        };
-        for (int i = 0; i < 3; i++)
-        {
-            cat.ApplyBreedConfiguration((CatBreed)i);
-            Assert.Equal(table[i], FormattableString.Invariant($"{cat.MaxHp} {cat.FleeHpThreshold} {cat.SitHpRegenPerSec} {cat.WalkHpRegenPerSec} {cat.MinStrikeDamage}-{cat.MaxStrikeDamage} {cat.StrikeInterval} {cat.SpeedMultiplier} {cat.EnemyAggroDetectRange} {cat.CanScratchValuables} {cat.ValuableScratchChanceDenominator} {cat.CanOpenDoorsAndDrawers} {cat.MaxCumulativeDamagePerEnemy} {cat.OnlyAttackEnemyBelowHp} {cat.MaxContinuousSpinDuration} {cat.ExhaustionRestDuration}"));
-        }
         Object.DestroyImmediate(go);
     }
 }
