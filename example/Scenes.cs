@@ -146,7 +146,6 @@ public static class Scenes
         ConfigurableJoint joint = drawer.AddComponent<ConfigurableJoint>();
         joint.axis = Vector3.forward;
         joint.connectedBody = cabinetBody;
-        joint.connectedAnchor = cabinet.transform.InverseTransformPoint(drawer.transform.position);
 
         return level;
     }

@@ -30,7 +30,7 @@ public static class HostDriver
     // as the local player, the master client or not.
     public static void SetGameRoot(string path) => BepInEx.Paths.SetGameRoot(path);
 
-    public static void JoinRoom(string roomName, string nickName, bool master = true) => Photon.Pun.PhotonNetwork.JoinRoom(roomName, nickName, master);
+    public static void JoinRoom(string nickName, bool master = true) => Photon.Pun.PhotonNetwork.JoinRoom(nickName, master);
 
     public static void LeaveRoom() => Photon.Pun.PhotonNetwork.LeaveRoom();
 }

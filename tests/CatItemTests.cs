@@ -161,7 +161,7 @@ public class CatItemTests
     {
         Host.Load();
         using var state = new CatState();
-        HostDriver.JoinRoom("Room", "Guest", false);
+        HostDriver.JoinRoom("Guest", false);
         try
         {
             foreach (var (id, breed) in new[] { ("BlackCat", CatBreed.Black), ("Items/WhiteCat", CatBreed.White) })
@@ -252,7 +252,7 @@ public class CatItemTests
         foreach (bool master in new[] { false, true })
         {
             GameObject[] shelf = Shop();
-            HostDriver.JoinRoom("Room", "Player", master);
+            HostDriver.JoinRoom("Player", master);
             try
             {
                 HostDriver.Run(1.2f);

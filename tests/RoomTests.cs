@@ -16,7 +16,7 @@ public class RoomTests
         orange.GetComponent<PhotonView>().ViewID = 3001;
         copy.GetComponent<PhotonView>().ViewID = 3002;
         // Not the master client: the scene's cats belong to another client until claimed.
-        HostDriver.JoinRoom("Cats", PhotonNetwork.NickName, false);
+        HostDriver.JoinRoom(PhotonNetwork.NickName, false);
         try
         {
             orange.TogglePose();
@@ -93,7 +93,7 @@ public class RoomTests
         Host.Level();
         CatPoseController copy = Host.Cat(CatBreed.Black);
         copy.GetComponent<PhotonView>().ViewID = 3002;
-        HostDriver.JoinRoom("Cats", PhotonNetwork.NickName, false);
+        HostDriver.JoinRoom(PhotonNetwork.NickName, false);
         try
         {
             Send(3002, "0|Bob|0|50|0|0");
@@ -119,7 +119,7 @@ public class RoomTests
         CatPoseController copy = Host.Cat(CatBreed.Black);
         copy.GetComponent<PhotonView>().ViewID = 3002;
         AudioSource music = copy.GetComponent<AudioSource>();
-        HostDriver.JoinRoom("Cats", PhotonNetwork.NickName, false);
+        HostDriver.JoinRoom(PhotonNetwork.NickName, false);
         try
         {
             Send(3002, "0|Bob|0|100|1|0|2|1|0|1");

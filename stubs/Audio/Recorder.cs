@@ -1,6 +1,6 @@
 // Stand-in for Photon Voice's Recorder (Photon.Voice.Unity) and its level meter: the recorder
-// records a plugged microphone device; the meter measures that device's samples over the last
-// half second of unscaled time.
+// records the default microphone device (the first plugged); the meter measures that device's
+// samples over the last half second of unscaled time.
 using UnityEngine;
 
 namespace Photon.Voice
@@ -22,7 +22,7 @@ namespace Photon.Voice
         // The mean or the peak of the absolute samples since the window or the recording began.
         private float Measure(bool peak)
         {
-            string device = Microphone.Resolve(_recorder.UnityMicrophoneDevice);
+            string device = Microphone.Resolve(null);
             if (!_recorder.RecordingEnabled || device == null) return 0f;
             float now = Time.unscaledTime;
             int count = (int)((now - Mathf.Max(now - Window, _recorder.recordingSince)) * Frequency);
@@ -44,9 +44,6 @@ namespace Photon.Voice.Unity
     {
         private bool _recordingEnabled;
         internal float recordingSince;
-
-        // The device recorded: null or empty for the default (the first plugged).
-        public string UnityMicrophoneDevice { get; set; }
 
         public bool RecordingEnabled
         {

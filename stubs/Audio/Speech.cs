@@ -24,16 +24,7 @@ namespace UnityEngine.Windows.Speech
 
     public enum SpeechError
     {
-        NoError,
-        TopicLanguageNotSupported,
-        GrammarLanguageMismatch,
-        GrammarCompilationFailure,
-        AudioQualityFailure,
-        PauseLimitExceeded,
-        TimeoutExceeded,
-        NetworkFailure,
-        MicrophoneUnavailable,
-        UnknownError
+        NoError
     }
 
     public struct PhraseRecognizedEventArgs

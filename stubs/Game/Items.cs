@@ -9,7 +9,6 @@ public static class SemiFunc
     public enum itemType
     {
         item,
-        upgrade,
         value_variation
     }
 }

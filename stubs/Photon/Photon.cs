@@ -1,6 +1,6 @@
 // Stand-in for Photon PUN 2 (Photon.Pun), Photon Realtime's Player and Room, and ExitGames'
 // Hashtable: one client, offline until the host joins a room (HostDriver.JoinRoom); RPCs to
-// others reach no one and are kept in PhotonView.SentRpcs.
+// others reach no one.
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -32,12 +32,6 @@ namespace Photon.Realtime
 
     public class Room
     {
-        internal Room(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; }
         public Hashtable CustomProperties { get; } = new Hashtable();
 
         // Merges the properties in (a null value removes its key), unless a property named in
@@ -66,8 +60,7 @@ namespace Photon.Pun
     public enum OwnershipOption
     {
         Fixed,
-        Takeover,
-        Request
+        Takeover
     }
 
     public interface IPunPrefabPool
@@ -119,9 +112,9 @@ namespace Photon.Pun
             set => _prefabPool = value;
         }
 
-        internal static void JoinRoom(string roomName, string nickName, bool master)
+        internal static void JoinRoom(string nickName, bool master)
         {
-            CurrentRoom = new Room(roomName);
+            CurrentRoom = new Room();
             LocalPlayer = new Player(master ? 1 : 2, nickName);
             IsMasterClient = master;
         }
@@ -160,7 +153,6 @@ namespace Photon.Pun
 
     public class PhotonView : MonoBehaviour
     {
-        public static readonly List<(PhotonView view, string methodName, RpcTarget target, object[] parameters)> SentRpcs = new List<(PhotonView, string, RpcTarget, object[])>();
         private static readonly Dictionary<int, PhotonView> Views = new Dictionary<int, PhotonView>();
         private int _viewId;
 
@@ -191,7 +183,6 @@ namespace Photon.Pun
         // All: runs the method of that name whose parameters fit, on this object's behaviours.
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
-            SentRpcs.Add((this, methodName, target, parameters));
             if (target != RpcTarget.All) return;
             foreach (MonoBehaviour mb in GetComponents<MonoBehaviour>())
             {

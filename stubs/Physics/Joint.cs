@@ -19,7 +19,6 @@ namespace UnityEngine
         public Vector3 anchor { get; set; }
         public Vector3 axis { get; set; } = Vector3.right;
         public Vector3 connectedAnchor { get; set; }
-        public bool autoConfigureConnectedAnchor { get; set; } = true;
 
         internal Quaternion frameRotation => connectedBody != null ? connectedBody.rotation : Quaternion.identity;
 
@@ -40,7 +39,7 @@ namespace UnityEngine
             if (_startedBy == GetInstanceID()) return;
             _startedBy = GetInstanceID();
             Vector3 world = transform.TransformPoint(anchor);
-            if (autoConfigureConnectedAnchor) connectedAnchor = connectedBody != null ? connectedBody.transform.InverseTransformPoint(world) : world;
+            connectedAnchor = connectedBody != null ? connectedBody.transform.InverseTransformPoint(world) : world;
             _startRotation = Quaternion.Inverse(frameRotation) * transform.rotation;
         }
 

@@ -8,7 +8,6 @@ namespace UnityEngine
     {
         Force = 0,
         Impulse = 1,
-        VelocityChange = 2,
         Acceleration = 5
     }
 
@@ -16,15 +15,9 @@ namespace UnityEngine
     public enum RigidbodyConstraints
     {
         None = 0,
-        FreezePositionX = 2,
-        FreezePositionY = 4,
-        FreezePositionZ = 8,
-        FreezePosition = 14,
         FreezeRotationX = 16,
-        FreezeRotationY = 32,
         FreezeRotationZ = 64,
-        FreezeRotation = 112,
-        FreezeAll = 126
+        FreezeRotation = 112
     }
 
     public enum CollisionDetectionMode
@@ -132,7 +125,7 @@ namespace UnityEngine
             if (useGravity) pushed.y -= 9.81f * dt;
             Vector3 w = angularVelocity + _angularAcceleration * dt + _angularVelocityChange;
             ClearForces();
-            velocity = Freeze((velocity + pushed) * Mathf.Clamp01(1f - drag * dt), 2);
+            velocity = (velocity + pushed) * Mathf.Clamp01(1f - drag * dt);
             angularVelocity = Freeze(w * Mathf.Clamp01(1f - angularDrag * dt), 16);
             if (joint != null) joint.Constrain(this, pushed);
             transform.position += velocity * dt;

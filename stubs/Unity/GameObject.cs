@@ -8,12 +8,7 @@ namespace UnityEngine
 {
     public enum PrimitiveType
     {
-        Sphere,
-        Capsule,
-        Cylinder,
-        Cube,
-        Plane,
-        Quad
+        Quad = 5
     }
 
     public sealed class GameObject : Object
@@ -29,10 +24,6 @@ namespace UnityEngine
 
         public Transform transform { get; }
         public int layer { get; set; }
-
-        public GameObject() : this("New Game Object")
-        {
-        }
 
         public GameObject(string name) : this(name, true)
         {
@@ -166,12 +157,10 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => Of(new[] { this }, type).FirstOrDefault();
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
-        public Component[] GetComponents(Type type) => Of(new[] { this }, type).ToArray();
         public T[] GetComponents<T>() => Of(new[] { this }, typeof(T)).Cast<T>().ToArray();
 
         public Component GetComponentInChildren(Type type, bool includeInactive = false) => Of(SelfAndDescendants(includeInactive), type).FirstOrDefault();
         public T GetComponentInChildren<T>(bool includeInactive = false) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => Of(SelfAndDescendants(includeInactive), type).ToArray();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Of(SelfAndDescendants(includeInactive), typeof(T)).Cast<T>().ToArray();
 
         public Component GetComponentInParent(Type type, bool includeInactive = false) => Of(SelfAndAncestors(includeInactive), type).FirstOrDefault();

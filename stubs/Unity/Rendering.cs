@@ -14,7 +14,7 @@ namespace UnityEngine
 
     public sealed class Shader : Object
     {
-        private static readonly string[] BuiltIn = { "Standard", "Sprites/Default", "Unlit/Color", "Unlit/Texture" };
+        private static readonly string[] BuiltIn = { "Standard", "Sprites/Default", "Unlit/Color" };
 
         public static Shader Find(string name) => BuiltIn.Contains(name) ? new Shader { name = name } : null;
     }
@@ -23,10 +23,8 @@ namespace UnityEngine
     {
         public Material(Shader shader)
         {
-            this.shader = shader;
         }
 
-        public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
     }
 
@@ -130,9 +128,9 @@ namespace UnityEngine
 
     public sealed class ParticleSystem : Component
     {
-        public bool isPlaying { get; private set; } = true;
-
-        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) => isPlaying = false;
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
+        {
+        }
     }
 
     public class RuntimeAnimatorController : Object
