@@ -21,6 +21,7 @@ namespace UnityEngine
 
     public class Material : Object
     {
+        // Nothing is drawn, so the shader is not kept.
         public Material(Shader shader)
         {
         }
@@ -128,6 +129,7 @@ namespace UnityEngine
 
     public sealed class ParticleSystem : Component
     {
+        // Nothing is drawn: nothing to stop.
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
         }
