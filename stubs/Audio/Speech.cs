@@ -24,7 +24,8 @@ namespace UnityEngine.Windows.Speech
 
     public enum SpeechError
     {
-        NoError
+        NoError,
+        UnknownError
     }
 
     public struct PhraseRecognizedEventArgs
