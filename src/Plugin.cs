@@ -390,9 +390,10 @@ namespace MyRepoMod
 
             // The first listed device is taken as the default.
             string defaultDevice = devices[0];
-            // When the game's recorder exists, the device is left to it. Only the name is stored
-            // and _micClip stays null, so no second Microphone.Start is made.
-            if (GetActiveGameRecorder() != null)
+            // When the game's recorder exists and records, the device is left to it. Only the name
+            // is stored and _micClip stays null, so no second Microphone.Start is made.
+            Component recorder = GetActiveGameRecorder();
+            if (recorder != null && (_recorderRecordingEnabledProp == null || _recorderRecordingEnabledProp.GetValue(recorder) is true))
             {
                 _activeMicName = defaultDevice;
                 _micClip = null;

@@ -108,6 +108,26 @@ public class HealAndVoiceTests
             Assert.True(white.IsSitting);
             HostDriver.Run(0.6f);
             Assert.False(white.IsSitting);
+
+            // The game's recorder is read while it records; once it stops (push-to-talk idle),
+            // the microphone is read again.
+            loudTo = Time.unscaledTime;
+            white.TogglePose();
+            PlayerVoiceChat voiceChat = new GameObject("VoiceChat").AddComponent<PlayerVoiceChat>();
+            voiceChat.recorder = voiceChat.gameObject.AddComponent<Photon.Voice.Unity.Recorder>();
+            voiceChat.recorder.RecordingEnabled = true;
+            HostDriver.Run(1.6f);
+            loudTo = Time.unscaledTime + 3f;
+            HostDriver.Run(0.1f);
+            Assert.False(white.IsSitting);
+            loudTo = Time.unscaledTime;
+            white.TogglePose();
+            voiceChat.recorder.RecordingEnabled = false;
+            HostDriver.Run(1.6f);
+            Assert.True(white.IsSitting);
+            loudTo = Time.unscaledTime + 3f;
+            HostDriver.Run(0.2f);
+            Assert.False(white.IsSitting);
         }
         finally
         {
