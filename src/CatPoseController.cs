@@ -1213,7 +1213,7 @@ namespace MyRepoMod
 
         #endregion
 
-        #region Movement, Navigation & Environment (Section 2)
+        #region Movement, Navigation & Environment
 
         /// <summary>
         /// Keeps only yaw. A cat facing straight up or down falls back to its up axis, then to
@@ -1988,7 +1988,7 @@ namespace MyRepoMod
 
         #endregion
 
-        #region Combat & Interactions (Section 3)
+        #region Combat & Interactions
 
         private void StartValuableAttack(Component valuable)
         {
