@@ -191,7 +191,7 @@ namespace MyRepoMod
             if (_playerAvatarInstanceField != null)
             {
                 var local = _playerAvatarInstanceField.GetValue(null) as Component;
-                if (local != null && local != null)
+                if (local != null)
                 {
                     if (_ownerAvatarComp != null && _ownerAvatarComp == local) return true;
                     if (_targetPlayer != null)
@@ -1571,7 +1571,7 @@ namespace MyRepoMod
             if (_playerAvatarInstanceField != null)
             {
                 var avatarComp = _playerAvatarInstanceField.GetValue(null) as Component;
-                if (avatarComp != null && avatarComp != null && avatarComp.gameObject.activeInHierarchy) return avatarComp;
+                if (avatarComp != null && avatarComp.gameObject.activeInHierarchy) return avatarComp;
             }
             if (_playerAvatarType != null)
             {
@@ -1579,7 +1579,7 @@ namespace MyRepoMod
                 foreach (var o in all)
                 {
                     var c = o as Component;
-                    if (c == null || c == null || !c.gameObject.activeInHierarchy) continue;
+                    if (c == null || !c.gameObject.activeInHierarchy) continue;
                     var pv = c.GetComponentInParent<PhotonView>();
                     if (!PhotonNetwork.InRoom || (pv != null && pv.IsMine)) return c;
                 }
@@ -3382,7 +3382,7 @@ namespace MyRepoMod
             if (_playerAvatarInstanceField != null)
             {
                 var curr = _playerAvatarInstanceField.GetValue(null) as Component;
-                if (curr != null && curr != null) BindOwnerAvatar(curr);
+                if (curr != null) BindOwnerAvatar(curr);
             }
 
             _isSitting = !_isSitting;
