@@ -2587,8 +2587,8 @@ namespace MyRepoMod
                     if (eComp != null && eComp.gameObject.activeInHierarchy)
                     {
                         Vector3 eCtr = GetEnemyBodyCenter(eComp);
-                        float dSqr = Vector3.Distance(ctr, eCtr);
-                        if (IsEnemyInAttackingOrMeleeState(eComp, dSqr))
+                        float eDist = Vector3.Distance(ctr, eCtr);
+                        if (IsEnemyInAttackingOrMeleeState(eComp, eDist))
                         {
                             Vector3 dirI = (transform.position - eCtr).normalized;
                             TakeDamage(18f, dirI);

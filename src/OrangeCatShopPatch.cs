@@ -69,11 +69,11 @@ namespace MyRepoMod
                 harmony.Patch(instantiate, prefix: prefix);
             }
 
-            var ia = typeof(ItemAttributes);
+            var itemAttributesType = typeof(ItemAttributes);
             var postfixMethods = new[] { "GetValueRPC", "SetValue", "UpdateValue", "ShowValue", "Start", "GetValue" };
-            foreach (var m in postfixMethods)
+            foreach (var methodName in postfixMethods)
             {
-                var method = AccessTools.Method(ia, m);
+                var method = AccessTools.Method(itemAttributesType, methodName);
                 if (method != null)
                 {
                     var postfix = new HarmonyMethod(typeof(OrangeCatShopPatch), nameof(EnforceCatPricePostfix));
@@ -81,12 +81,12 @@ namespace MyRepoMod
                 }
             }
 
-            var pid = AccessTools.TypeByName("PhysGrabObjectImpactDetector");
-            if (pid != null)
+            var impactDetectorType = AccessTools.TypeByName("PhysGrabObjectImpactDetector");
+            if (impactDetectorType != null)
             {
                 // Only one method is patched: DestroyObject if it exists, otherwise
                 // DestroyObjectRPC.
-                var detectorDestroy = AccessTools.Method(pid, "DestroyObject") ?? AccessTools.Method(pid, "DestroyObjectRPC");
+                var detectorDestroy = AccessTools.Method(impactDetectorType, "DestroyObject") ?? AccessTools.Method(impactDetectorType, "DestroyObjectRPC");
                 if (detectorDestroy != null)
                 {
                     var destroyPrefix = new HarmonyMethod(typeof(OrangeCatShopPatch), nameof(PrefixPreventPitDestroy));
@@ -572,28 +572,28 @@ namespace MyRepoMod
                               .ToArray();
 
             // The ItemAttributes overload is preferred, and the Item overload is the fallback.
-            var m1 = regMethods.FirstOrDefault(m =>
+            var attributesOverload = regMethods.FirstOrDefault(m =>
             {
                 var p = m.GetParameters();
                 return p.Length == 1 && p[0].ParameterType == typeof(ItemAttributes);
             });
 
-            if (m1 != null && attrs != null)
+            if (attributesOverload != null && attrs != null)
             {
-                m1.Invoke(null, new object[] { attrs });
+                attributesOverload.Invoke(null, new object[] { attrs });
                 variant.RegisteredInRepoLib = true;
                 return;
             }
 
-            var m2 = regMethods.FirstOrDefault(m =>
+            var itemOverload = regMethods.FirstOrDefault(m =>
             {
                 var p = m.GetParameters();
                 return p.Length == 1 && p[0].ParameterType == typeof(Item);
             });
 
-            if (m2 != null && variant.ItemAsset != null)
+            if (itemOverload != null && variant.ItemAsset != null)
             {
-                m2.Invoke(null, new object[] { variant.ItemAsset });
+                itemOverload.Invoke(null, new object[] { variant.ItemAsset });
                 variant.RegisteredInRepoLib = true;
             }
         }
