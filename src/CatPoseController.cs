@@ -1749,7 +1749,7 @@ namespace MyRepoMod
         {
             if (_isBrokenDead) return;
             // The item value is forced back to 25 every frame.
-            if (_itemAttributes != null && _itemAttributes.value != 25) _itemAttributes.value = 25;
+            if (_itemAttributes != null && _itemAttributes.value != OrangeCatShopPatch.CatShopPrice) _itemAttributes.value = OrangeCatShopPatch.CatShopPrice;
 
             PollRoomPropertiesSync();
             // grabDisable is cleared every frame so the cat always stays grabbable.

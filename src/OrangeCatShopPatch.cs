@@ -26,7 +26,7 @@ namespace MyRepoMod
         /// <summary>
         /// Stored as an int; the Value fields receive it as a float.
         /// </summary>
-        internal const int CatShopPriceK = 25;
+        internal const int CatShopPrice = 25;
 
         private static FieldInfo _itemValueMinField;
         private static FieldInfo _itemValueMaxField;
@@ -120,7 +120,7 @@ namespace MyRepoMod
         }
 
         // Postfix навешен на GetValueRPC, SetValue, UpdateValue, ShowValue, GetValue и Start.
-        // Он сбрасывает value = CatShopPriceK (25$) у предметов кота
+        // Он сбрасывает value = CatShopPrice (25$) у предметов кота
         // и перезаписывает ассет Value предмета той же ценой.
         private static void EnforceCatPricePostfix(ItemAttributes __instance)
         {
@@ -133,7 +133,7 @@ namespace MyRepoMod
             {
                 // Because this runs after every value-related ItemAttributes method, any price the
                 // game assigns to a cat is put back to 25.
-                __instance.value = CatShopPriceK;
+                __instance.value = CatShopPrice;
 
                 // Дополнительно обновляем ассет цены
                 if (__instance.item != null && __instance.item.value != null)
@@ -154,8 +154,8 @@ namespace MyRepoMod
             }
 
             // Принудительно выставляем цену 25$ независимо от брака ассета
-            valObj.valueMin = CatShopPriceK;
-            valObj.valueMax = CatShopPriceK;
+            valObj.valueMin = CatShopPrice;
+            valObj.valueMax = CatShopPrice;
 
             // The reflection lookup runs once. If a field is missing, its FieldInfo stays null and
             // the ?. calls skip that write.
@@ -166,8 +166,8 @@ namespace MyRepoMod
                 _itemValueMaxField = AccessTools.Field(typeof(Value), "valueMax");
             }
 
-            _itemValueMinField?.SetValue(valObj, (float)CatShopPriceK);
-            _itemValueMaxField?.SetValue(valObj, (float)CatShopPriceK);
+            _itemValueMinField?.SetValue(valObj, (float)CatShopPrice);
+            _itemValueMaxField?.SetValue(valObj, (float)CatShopPrice);
         }
 
         /// <summary>
@@ -374,7 +374,7 @@ namespace MyRepoMod
             {
                 attributes.item = variant.ItemAsset;
                 attributes.itemName = variant.DisplayName;
-                attributes.value = CatShopPriceK;
+                attributes.value = CatShopPrice;
             }
         }
 
@@ -539,7 +539,7 @@ namespace MyRepoMod
                 {
                     attrs.item = variant.ItemAsset;
                     attrs.itemName = variant.DisplayName;
-                    attrs.value = CatShopPriceK;
+                    attrs.value = CatShopPrice;
                 }
 
                 // The flag is set only after a RegisterItem call actually runs. Without REPOLib,
