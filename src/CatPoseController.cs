@@ -86,7 +86,7 @@ namespace MyRepoMod
         /// activeInHierarchy.
         /// </summary>
         private static float _nextEnemyCacheTime = 0f;
-        private static UnityEngine.Component[] _cachedSceneEnemies = Array.Empty<UnityEngine.Component>();
+        private static Component[] _cachedSceneEnemies = Array.Empty<Component>();
 
         // Energy fields
         private float _spinStaminaTimer = 0f;
@@ -308,7 +308,7 @@ namespace MyRepoMod
             }
             else if (breedChanged)
             {
-                currentHp = UnityEngine.Mathf.Min(currentHp, MaxHp);
+                currentHp = Mathf.Min(currentHp, MaxHp);
             }
         }
 
@@ -562,7 +562,7 @@ namespace MyRepoMod
                         if (_grabberIsLocalField != null)
                         {
                             var localVal = _grabberIsLocalField.GetValue(gComp);
-                            if (localVal is bool) isLocal = (bool)localVal;
+                            if (localVal is bool localBool) isLocal = localBool;
                         }
                         if (isLocal) return true;
                         var pv = gComp.GetComponentInParent<PhotonView>();
@@ -1594,7 +1594,7 @@ namespace MyRepoMod
         private void HealNearbyPlayersIfWhiteCat()
         {
             // A cat counts as White by breed or by an object name containing "White".
-            if ((Breed != CatBreed.White && ((gameObject).name.IndexOf("White", StringComparison.OrdinalIgnoreCase) < 0)) || !_isSitting || _isBrokenDead || _playerHealthType == null || _playerHealthField == null) return;
+            if ((Breed != CatBreed.White && (gameObject.name.IndexOf("White", StringComparison.OrdinalIgnoreCase) < 0)) || !_isSitting || _isBrokenDead || _playerHealthType == null || _playerHealthField == null) return;
             if (Time.time < _nextWhiteCatHealTime) return;
 
             var avatarComp = FindLocalPlayerAvatar();
@@ -1611,9 +1611,7 @@ namespace MyRepoMod
             if (healthComp == null) return;
 
             object currentHpObj = _playerHealthField.GetValue(healthComp);
-            int currentHpInt;
-            if (currentHpObj is int) currentHpInt = (int)currentHpObj;
-            else return;
+            if (!(currentHpObj is int currentHpInt)) return;
 
             // Only living players below 40 HP are healed, one point at a time, never above 40.
             // Example: 39 becomes 40; a player at 40 is skipped.
@@ -1640,7 +1638,7 @@ namespace MyRepoMod
                     }
                     _playerHealMethod.Invoke(healthComp, args);
                     currentHpObj = _playerHealthField.GetValue(healthComp);
-                    if (currentHpObj is int && (int)currentHpObj >= targetHp) return;
+                    if (currentHpObj is int healedHpInt && healedHpInt >= targetHp) return;
                 }
                 catch { }
             }
@@ -2020,7 +2018,7 @@ namespace MyRepoMod
         {
             if (valuable == null || _valuableDollarCurrentField == null) return 0f;
             object valObj = _valuableDollarCurrentField.GetValue(valuable);
-            if (valObj is float) return (float)valObj;
+            if (valObj is float dollarValue) return dollarValue;
             return 0f;
         }
 
@@ -2209,7 +2207,7 @@ namespace MyRepoMod
             var healthComp = enemyComp.GetComponentInChildren(_enemyHealthType, true) ?? enemyComp.GetComponentInParent(_enemyHealthType);
             if (healthComp == null) return -1;
             object hObj = _enemyHealthField.GetValue(healthComp);
-            if (hObj is int) return (int)hObj;
+            if (hObj is int hp) return hp;
             return -1;
         }
 
