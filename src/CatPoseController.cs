@@ -787,8 +787,7 @@ namespace MyRepoMod
                 var grabbers = _playerGrabbingField.GetValue(_physGrab) as IList;
                 if (grabbers != null && grabbers.Count > 0)
                 {
-                    var grabberObj = grabbers[0];
-                    var grabberComp = grabberObj as Component;
+                    var grabberComp = grabbers[0] as Component;
                     if (grabberComp != null)
                     {
                         if (_grabberAvatarField != null) avatarToBind = _grabberAvatarField.GetValue(grabberComp) as Component;
